@@ -183,7 +183,7 @@ namespace DORRAVEL.InfoPredict.Adjustment
         {
             // Builds one extreme point for each fitting frequency, in the order of
             // Fitting.FittingFrequencies.
-            return new Fitting(Fitting.FittingFrequencies.Select(f => this[f].GetExtremePoint(isLoud, frequency: f)), fittingPurpose);
+            return new Fitting(Fitting.FittingFrequencies.Select(f => this[f].GetExtremePoint(isLoud, f)), fittingPurpose);
         }
     }
 }
