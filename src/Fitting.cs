@@ -776,9 +776,8 @@ namespace DORRAVEL.InfoPredict
                 throw new ArgumentNullException(nameof(value));
             }
 
-            // Unlike the indexer, SetPoint checks neither that the frequency is a fitting
-            // frequency nor key consistency, so it can add a key and change Count.
-            this.fittingDictionary[value.Frequency] = value;
+            // Goes through the indexer, so a frequency that is not a fitting frequency throws.
+            this[value.Frequency] = value;
         }
 
         #region Insitu methods
@@ -1018,14 +1017,14 @@ namespace DORRAVEL.InfoPredict
             foreach (var frequency in FittingFrequencies)
             {
                 // Above 4 kHz the output ceiling falls back to 6 dB below the previous point's
-                // maximum gain, so this relies on FittingFrequencies being in ascending order with
+                // MOL, so this relies on FittingFrequencies being in ascending order with
                 // 4000 before 6000; a point above 4 kHz listed first would dereference a null
                 // previous. Up to 4 kHz the fallback is int.MaxValue, which leaves the ceiling to
                 // the prediction.
-                var fallbackMaxOP = frequency <= 4000 ? int.MaxValue : previous.MaximumGain - 6;
+                var fallbackMaxOP = frequency <= 4000 ? int.MaxValue : previous.MaximumOutputLimit - 6;
                 var point = PredictionFittingPoint.Predict(context, frequency, htl[frequency], iclMeasured?[frequency], iclPredicted[frequency], fallbackMaxOP);
                 // previous must hold the unadjusted predicted point, taken before the feedback
-                // adjustment, so the 6 kHz fallback uses the predicted 4 kHz gain rather than the
+                // adjustment, so the 6 kHz fallback uses the predicted 4 kHz MOL rather than the
                 // corrected one.
                 previous = point;
 

@@ -11,14 +11,15 @@ namespace DORRAVEL.InfoPredict
     {
         /// <summary>
         /// The hearing threshold must be a row of the tables (a 5 dB step). A measured comfort
-        /// level takes the place of the predicted one, and the table gain is capped at
-        /// fallbackMaxOP.
+        /// level takes the place of the predicted one, and the table MOL is capped at
+        /// fallbackMaxOP, an output level as a fitting point holds it.
         /// </summary>
         internal static IFittingPoint Predict(FittingValidationContext context, int frequency, int hearingThreshold, int? measuredComfort, double predictedComfort, int fallbackMaxOP)
         {
-            var thirdOctaveMol = Fitting.OSPL90_THIRD_OCTAVE[hearingThreshold][frequency] + Fitting.OSPL90_OFFSET;
+            var thirdOctaveMol = Math.Min(Fitting.OSPL90_THIRD_OCTAVE[hearingThreshold][frequency] + Fitting.OSPL90_OFFSET,
+                                          fallbackMaxOP - Fitting.CriticalBandToFixedWidthBinOffsets[250.0][frequency]);
             var thirdOctaveComfort = measuredComfort ?? predictedComfort;
-            var gain = Math.Min(Fitting.DSL_GAINS_dB[hearingThreshold][frequency], fallbackMaxOP);
+            var gain = Fitting.DSL_GAINS_dB[hearingThreshold][frequency];
 
             return context[frequency].GetAdjustedPrediction(thirdOctaveMol, thirdOctaveComfort, gain);
         }

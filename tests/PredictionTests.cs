@@ -104,12 +104,12 @@ namespace DORRAVEL.InfoPredict.Tests
             var fromSpt = Fitting.PredictNewFitting(context, Spt(0), null, false);
             AssertPoint(fromSpt[500], 67, 87, 102, 9);
 
-            // 4000 Hz: comfort 86 - 10 rises to 81 against MOL 98; gain ceiling 33. 6000 Hz: the gain
-            // falls back to 33 - 6; the correction then takes 2 and 8 off.
+            // 4000 Hz: comfort 86 - 10 rises to 81 against MOL 98; gain ceiling 33. 6000 Hz: the MOL
+            // falls back to 98 - 6; the correction then takes 2 and 8 off.
             var sie = FittingValidationContext.CreateSieFittingValidationContext(Audiogram, false, ProgramCode.Manual, true);
             var extended = Fitting.PredictNewFitting(sie, null, null);
             AssertPoint(extended[4000], 59, 79, 96, 31);
-            AssertPoint(extended[6000], 52, 72, 88, 19);
+            AssertPoint(extended[6000], 52, 72, 84, 27);
         }
 
         [Fact]
@@ -122,12 +122,13 @@ namespace DORRAVEL.InfoPredict.Tests
             Assert.Equal(Fitting.PredictNewFitting(context, null, null).Values,
                          Fitting.PredictNewFitting(context, null, new Dictionary<int, int>()).Values);
 
-            // With the typical calibration range nothing is corrected, and the 6000 Hz gain stays
-            // 6 dB below the predicted 33 at 4000 Hz.
+            // With the typical calibration range nothing is corrected. At 6000 Hz the table MOL
+            // 114 - 6 - 12.5 (96) is held 6 dB below the predicted 98 at 4000 Hz, and the gain of
+            // 46 meets only the device ceiling of 35.
             var sie = FittingValidationContext.CreateSieFittingValidationContext(Audiogram, false, ProgramCode.Manual, false);
             var typical = Fitting.PredictNewFitting(sie, null, null);
             AssertPoint(typical[4000], 61, 81, 98, 33);
-            AssertPoint(typical[6000], 60, 80, 96, 27);
+            AssertPoint(typical[6000], 60, 80, 92, 35);
         }
 #pragma warning restore 618
     }
