@@ -957,7 +957,7 @@ namespace DORRAVEL.InfoPredict
                 throw new ArgumentNullException(nameof(validationContext));
             }
 
-            var bounds = Range.Create(MinimumHearingLevel, MaximumAllowableValue_dBSPL);
+            var bounds = Range.Create(MinimumHearingLevel, MaximumHearingLevel);
 
             // An effective audiogram from the context takes precedence over the speech test. When
             // neither is given, the default audiogram is interpolated onto AudiologyFrequencies,

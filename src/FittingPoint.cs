@@ -57,7 +57,7 @@ namespace DORRAVEL.InfoPredict
         /// </summary>
         internal static double GetThirdOctaveComfortTarget(this IFittingPoint point)
         {
-            return point.ComfortTarget - Fitting.CriticalBandToFixedWidthBinOffsets[250.0][point.Frequency];
+            return point.ComfortTarget - Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][point.Frequency];
         }
     }
 }

@@ -17,7 +17,7 @@ namespace DORRAVEL.InfoPredict
         internal static IFittingPoint Predict(FittingValidationContext context, int frequency, int hearingThreshold, int? measuredComfort, double predictedComfort, int fallbackMaxOP)
         {
             var thirdOctaveMol = Math.Min(Fitting.OSPL90_THIRD_OCTAVE[hearingThreshold][frequency] + Fitting.OSPL90_OFFSET,
-                                          fallbackMaxOP - Fitting.CriticalBandToFixedWidthBinOffsets[250.0][frequency]);
+                                          fallbackMaxOP - Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][frequency]);
             var thirdOctaveComfort = measuredComfort ?? predictedComfort;
             var gain = Fitting.DSL_GAINS_dB[hearingThreshold][frequency];
 

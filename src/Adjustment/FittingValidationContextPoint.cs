@@ -13,13 +13,13 @@ namespace DORRAVEL.InfoPredict.Adjustment
     public sealed class FittingValidationContextPoint
     {
         public static int PreferredAudibilityComfortGap => 20;
-        public static int PreferredMinimumComfortSpeechGap => 3;
+        public static int PreferredMinimumComfortSpeechGap => Fitting.PreferredMinimumComfortSpeechGap;
 
         /// <summary>
         /// Inclusive MOL minus comfort gap; its minimum (9) feeds every lower bound derived in the
         /// constructor.
         /// </summary>
-        public static Range<int> AllowableMolComfortGap { get; } = new Range<int>(9, 17);
+        public static Range<int> AllowableMolComfortGap { get; } = new Range<int>(Fitting.MinComfortMolGap, Fitting.MaxComfortMolGap);
 
         private readonly int Frequency;
 
@@ -36,12 +36,12 @@ namespace DORRAVEL.InfoPredict.Adjustment
             }
 
             // Both bounds are inclusive, so 0 and 140 are accepted.
-            if (maximumMol > 140 || maximumMol < 0)
+            if (maximumMol > Fitting.MaximumAllowableValue_dBSPL || maximumMol < Fitting.MinimumAllowableValue_dBSPL)
             {
                 throw new ArgumentOutOfRangeException(nameof(maximumMol));
             }
 
-            if (maxMaxGain > 100 || maxMaxGain < -65)
+            if (maxMaxGain > Fitting.MaximumAllowableMaxGain_dB || maxMaxGain < Fitting.MinimumAllowableMaxGain_dB)
             {
                 throw new ArgumentOutOfRangeException(nameof(maxMaxGain));
             }
@@ -62,10 +62,10 @@ namespace DORRAVEL.InfoPredict.Adjustment
                                                     maximumMol - AllowableMolComfortGap.Minimum);
 
             // the maximum audibility must account for the preferred audibility-comfort gap
-            AllowableAudibilityTarget = new Range<int>(0,
+            AllowableAudibilityTarget = new Range<int>(Fitting.MinimumAllowableValue_dBSPL,
                                                        AllowableComfortTarget.Maximum - PreferredAudibilityComfortGap);
 
-            AllowableMaximumGain = new Range<int>(-65, maxMaxGain);
+            AllowableMaximumGain = new Range<int>(Fitting.MinimumAllowableMaxGain_dB, maxMaxGain);
         }
 
         public Range<int> AllowableMol { get; }
@@ -163,7 +163,7 @@ namespace DORRAVEL.InfoPredict.Adjustment
             // Calculate the threshold in SPL
             double? basilarMemebraneLoudnessThreshold = EffectiveThreshold,
                     splIsoLoudnessThreshold = HearingLevelOffsets[frequency] + basilarMemebraneLoudnessThreshold,
-                    availableSpeechThirdOctaveComfortThreshold = splIsoLoudnessThreshold + Fitting.CriticalBandToFixedWidthBinOffsets[250.0][frequency];
+                    availableSpeechThirdOctaveComfortThreshold = splIsoLoudnessThreshold + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][frequency];
             // Nullable arithmetic propagates null from the missing threshold, so this is the only
             // guard needed.
             if (availableSpeechThirdOctaveComfortThreshold != null)
@@ -182,10 +182,9 @@ namespace DORRAVEL.InfoPredict.Adjustment
         /// </summary>
         private Range<double> GetSpeechLimitedAllowableGain(int frequency, int comfort)
         {
-            const double LongTermAverageSpeechSpectrum65DbOffset = 12.0;
             var convertedPoint = comfort - // ImplicitComfortTarget
-                      Fitting.CriticalBandToFixedWidthBinOffsets[250d][frequency]
-                    - LongTermAverageSpeechSpectrum65DbOffset
+                      Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][frequency]
+                    - Fitting.SpeechAverageToPeakOffset
                     - Fitting.LTASS65[frequency]
                     - PreferredMinimumComfortSpeechGap; // GainLimited
             var allowableGainRange = Range.Create<double>(AllowableMaximumGain.Minimum, AllowableMaximumGain.Maximum);
@@ -216,10 +215,9 @@ namespace DORRAVEL.InfoPredict.Adjustment
 
             var thirdOctaveComfortTarget = point.GetThirdOctaveComfortTarget();
 
-            const double LongTermAverageSpeechSpectrum65DbOffset = 12.0;
             // Mirrors the subtraction in GetSpeechLimitedAllowableGain, so a gain at that ceiling
             // passes with the inequality at equality.
-            return PreferredMinimumComfortSpeechGap <= thirdOctaveComfortTarget - Fitting.LTASS65[point.Frequency] - LongTermAverageSpeechSpectrum65DbOffset - point.MaximumGain;
+            return PreferredMinimumComfortSpeechGap <= thirdOctaveComfortTarget - Fitting.LTASS65[point.Frequency] - Fitting.SpeechAverageToPeakOffset - point.MaximumGain;
         }
 
         /// <summary>
@@ -279,8 +277,8 @@ namespace DORRAVEL.InfoPredict.Adjustment
             // threshold also lifts the lowest MOL.
             var effectiveMol = new Range<int>(AllowableMol.Clamp(effectiveComfort.Minimum + AllowableMolComfortGap.Minimum),
                                               AllowableMol.Maximum);
-            var implicitSpeechComfortTarget = (int)Math.Round(predictedThirdOctaveComfort + Fitting.CriticalBandToFixedWidthBinOffsets[250.0][Frequency], MidpointRounding.AwayFromZero);
-            var implicitSpeechMostComfortableLevel = (int)Math.Round(predictedThirdOctaveMol + Fitting.CriticalBandToFixedWidthBinOffsets[250.0][Frequency], MidpointRounding.AwayFromZero);
+            var implicitSpeechComfortTarget = (int)Math.Round(predictedThirdOctaveComfort + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][Frequency], MidpointRounding.AwayFromZero);
+            var implicitSpeechMostComfortableLevel = (int)Math.Round(predictedThirdOctaveMol + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][Frequency], MidpointRounding.AwayFromZero);
 
             // Clamping based on speech threshold would tell us this isn't actually a requestable point...
                 var effectiveThirdOctaveComfort = effectiveComfort.Clamp(implicitSpeechComfortTarget);
