@@ -653,7 +653,7 @@ namespace DORRAVEL.InfoPredict
         {
             get
             {
-                return ((IDictionary<int, IFittingPoint>)this.fittingDictionary).Values;
+                return this.fittingDictionary.Values;
             }
         }
 
@@ -1030,10 +1030,10 @@ namespace DORRAVEL.InfoPredict
 
                 // The correction depends only on the calibration range maximum, so points at or
                 // below 4.5 kHz upper limit get a zero adjustment at every frequency.
-                var upwardAdjustment = GetFeedbackCorrection(frequency, context.ExpectedCalibrationFrequencyRange.Maximum);
+                var feedbackCorrection = GetFeedbackCorrection(frequency, context.ExpectedCalibrationFrequencyRange.Maximum);
 
                 //Only correct for feedback if the fitting range goes beyond 4.5kHz
-                point = context.PerformAdjustment(point, upwardAdjustment);
+                point = context.PerformAdjustment(point, feedbackCorrection);
 
                 yield return point;
             }

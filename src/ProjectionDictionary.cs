@@ -10,12 +10,12 @@ namespace DORRAVEL.InfoPredict
     /// read. Nothing is cached, so changes to the inner dictionary show through and the projection
     /// runs again on each lookup or enumeration.
     /// </summary>
-    public sealed class ProjectionDictionary<TKey, TDictionary, TOutput> : IDictionaryWhichIsReadOnly<TKey, TOutput>
+    public sealed class ProjectionDictionary<TKey, TInput, TOutput> : IDictionaryWhichIsReadOnly<TKey, TOutput>
     {
-        readonly IReadOnlyDictionary<TKey, TDictionary> Inner;
-        readonly Func<TKey, TDictionary, TOutput> Projection;
+        readonly IReadOnlyDictionary<TKey, TInput> Inner;
+        readonly Func<TKey, TInput, TOutput> Projection;
 
-        public ProjectionDictionary(IReadOnlyDictionary<TKey, TDictionary> inner, Func<TKey, TDictionary, TOutput> projection)
+        public ProjectionDictionary(IReadOnlyDictionary<TKey, TInput> inner, Func<TKey, TInput, TOutput> projection)
         {
             if (inner == null) throw new ArgumentNullException("inner");
             if (projection == null) throw new ArgumentNullException("projection");
@@ -24,7 +24,7 @@ namespace DORRAVEL.InfoPredict
             Projection = projection;
         }
 
-        public ProjectionDictionary(IReadOnlyDictionary<TKey, TDictionary> inner, Func<TDictionary, TOutput> projection)
+        public ProjectionDictionary(IReadOnlyDictionary<TKey, TInput> inner, Func<TInput, TOutput> projection)
         {
             if (inner == null) throw new ArgumentNullException("inner");
             if (projection == null) throw new ArgumentNullException("projection");
@@ -73,7 +73,7 @@ namespace DORRAVEL.InfoPredict
 
         public bool TryGetValue(TKey key, out TOutput value)
         {
-            TDictionary inner;
+            TInput inner;
             var found = Inner.TryGetValue(key, out inner);
             // The projection runs only on a hit; on a miss the out value is the default and the
             // projection is not called.

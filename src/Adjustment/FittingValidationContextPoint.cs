@@ -51,14 +51,13 @@ namespace DORRAVEL.InfoPredict.Adjustment
 
             // With the gap at 20 and the MOL-comfort minimum at 9, the lowest allowable MOL is 29.
             // For maximumMol 140, comfort spans 20..131 and audibility 0..111.
-            var effectivePreferredAudibilityComfortGap = PreferredAudibilityComfortGap;
-            var minimumComfort = AllowableMolComfortGap.Minimum + effectivePreferredAudibilityComfortGap;
+            var minimumComfort = AllowableMolComfortGap.Minimum + PreferredAudibilityComfortGap;
 
             // The lower bound of the MOL is the preferred audibility-comfort gap plus the minimum MOL-comfort gap
             AllowableMol = new Range<int>(minimumComfort, maximumMol);
 
             // the maximum comfort must account for the minimum MOL-comfort gap
-            AllowableComfortTarget = new Range<int>(effectivePreferredAudibilityComfortGap,
+            AllowableComfortTarget = new Range<int>(PreferredAudibilityComfortGap,
                                                     maximumMol - AllowableMolComfortGap.Minimum);
 
             // the maximum audibility must account for the preferred audibility-comfort gap
@@ -105,20 +104,20 @@ namespace DORRAVEL.InfoPredict.Adjustment
             if (distanceFromRange == 0) return Tuple.Create(firstResult, secondResult);
 
             // the distance between the results and original values
-            var firstResultRange = firstResult - originalValues.Item1.Value;
+            var firstAdjustment = firstResult - originalValues.Item1.Value;
             // A positive distance from the range means the gap is too small and a negative one
             // means it is too large. The correction trims whichever move widened the error, never
             // pushing past the original value.
-            var secondResultRange = secondResult - originalValues.Item2.Value;
+            var secondAdjustment = secondResult - originalValues.Item2.Value;
 
             // the magnitude of the adjustments and the remaining distance was in the same direction...
             if (Math.Sign(requestedAdjustment) == Math.Sign(distanceFromRange))
             {
                 // ...then limit the magnitude of the requested adjustmen
                 // based on the soft distance from the range
-                firstResultRange =
-                    Range.Create(0, firstResultRange - distanceFromRange)
-                         .Clamp(firstResultRange);
+                firstAdjustment =
+                    Range.Create(0, firstAdjustment - distanceFromRange)
+                         .Clamp(firstAdjustment);
             }
             // The magnitude felt short, and we need to move the 
             // second value in the same direction
@@ -127,14 +126,14 @@ namespace DORRAVEL.InfoPredict.Adjustment
                 // Example: range 9..17, comfort 50 and MOL 60 with a step of +5 becoming 55 and
                 // 60. The gap of 5 gives a distance of 4, so the MOL move is stretched to 0..4,
                 // giving 55 and 64.
-                secondResultRange =
-                    Range.Create(0, secondResultRange + distanceFromRange)
-                         .Clamp(secondResultRange);
+                secondAdjustment =
+                    Range.Create(0, secondAdjustment + distanceFromRange)
+                         .Clamp(secondAdjustment);
             }
 
             // combine the result of these additions with the original values
-            return Tuple.Create(originalValues.Item1.Value + firstResultRange,
-                                originalValues.Item2.Value + secondResultRange);
+            return Tuple.Create(originalValues.Item1.Value + firstAdjustment,
+                                originalValues.Item2.Value + secondAdjustment);
         }
 
         /// <summary>
@@ -161,8 +160,8 @@ namespace DORRAVEL.InfoPredict.Adjustment
         private Range<int> GetEffectiveAllowableComfort(int frequency)
         {
             // Calculate the threshold in SPL
-            double? basilarMemebraneLoudnessThreshold = EffectiveThreshold,
-                    splIsoLoudnessThreshold = HearingLevelOffsets[frequency] + basilarMemebraneLoudnessThreshold,
+            double? hearingThresholdLevel = EffectiveThreshold,
+                    splIsoLoudnessThreshold = HearingLevelOffsets[frequency] + hearingThresholdLevel,
                     availableSpeechThirdOctaveComfortThreshold = splIsoLoudnessThreshold + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][frequency];
             // Nullable arithmetic propagates null from the missing threshold, so this is the only
             // guard needed.
@@ -242,10 +241,10 @@ namespace DORRAVEL.InfoPredict.Adjustment
                                                                          adjustment.TargetAdjustment,
                                                                          AllowableMolComfortGap);
 
-            var deltaComfort = safeAdjustedAllowableComfortAndAllowableMol.Item1;
-            var deltaMol = safeAdjustedAllowableComfortAndAllowableMol.Item2;
+            var safeAdjustedComfort = safeAdjustedAllowableComfortAndAllowableMol.Item1;
+            var safeAdjustedMol = safeAdjustedAllowableComfortAndAllowableMol.Item2;
 
-            var safeAdjustedAudibilityTarget = deltaComfort - PreferredAudibilityComfortGap;
+            var safeAdjustedAudibilityTarget = safeAdjustedComfort - PreferredAudibilityComfortGap;
 
             // Gain is soft-limited on its own range only and is not checked against the
             // speech-limited ceiling here.
@@ -253,9 +252,9 @@ namespace DORRAVEL.InfoPredict.Adjustment
 
             var accepted = new FittingPoint(input.Frequency,
                                             safeAdjustedAudibilityTarget,
-                                            deltaComfort,
+                                            safeAdjustedComfort,
                                             safeAdjustedGain,
-                                            deltaMol,
+                                            safeAdjustedMol,
                                             FittingPurpose);
             return accepted;
         }
@@ -278,12 +277,12 @@ namespace DORRAVEL.InfoPredict.Adjustment
             var effectiveMol = new Range<int>(AllowableMol.Clamp(effectiveComfort.Minimum + AllowableMolComfortGap.Minimum),
                                               AllowableMol.Maximum);
             var implicitSpeechComfortTarget = (int)Math.Round(predictedThirdOctaveComfort + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][Frequency], MidpointRounding.AwayFromZero);
-            var implicitSpeechMostComfortableLevel = (int)Math.Round(predictedThirdOctaveMol + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][Frequency], MidpointRounding.AwayFromZero);
+            var implicitSpeechMaximumOutputLimit = (int)Math.Round(predictedThirdOctaveMol + Fitting.CriticalBandToFixedWidthBinOffsets[Fitting.REF_BIN_WIDTH_Hz][Frequency], MidpointRounding.AwayFromZero);
 
             // Clamping based on speech threshold would tell us this isn't actually a requestable point...
                 var effectiveThirdOctaveComfort = effectiveComfort.Clamp(implicitSpeechComfortTarget);
                 // Comfort and MOL are clamped separately, so their gap may leave 9..17.
-                var effectiveThirdOctaveMol = effectiveMol.Clamp(implicitSpeechMostComfortableLevel);
+                var effectiveThirdOctaveMol = effectiveMol.Clamp(implicitSpeechMaximumOutputLimit);
 
                 // We have to consider the actual gap because the (potentially inflated) threshold impacts the MOL here...
                 var effectiveOutputGap = Range.DistanceFrom(AllowableMolComfortGap, effectiveThirdOctaveMol - effectiveThirdOctaveComfort);
